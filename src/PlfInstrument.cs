@@ -42,7 +42,7 @@ namespace Norvano.VW.Plf.Web.Core
                     }
                     else
                     {
-                        sLogFilePath = HttpContext.Current.Server.MapPath("~\\PlfLogs\\PlfSystem.log");
+                        sLogFilePath = HttpContext.Current.Server.MapPath("~/PlfLogs/PlfSystem.log");
                     }
                     String delimiter = string.Empty;
                     for (int i = 0; i < xDom.DocumentElement.ChildNodes.Count; i++) {

@@ -1204,7 +1204,15 @@ namespace Norvano.VW.Plf.Web.Core
 
     public void ExcludeMobileMenuItems(string segmentationName, ref XmlElement xmlObj)
     {
+      var lstMobMenuItems = new ArrayList();
+      returnMobileMenuList(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PLF_DATA", segmentationName ?? string.Empty, "MobileMenu.txt"), ref lstMobMenuItems);
+      if (lstMobMenuItems.Count == 0 || xmlObj == null)
+        return;
 
+      XmlNodeList bpcNodes = xmlObj.SelectNodes("BPC");
+      for (int i = bpcNodes.Count - 1; i >= 0; i--)
+        if (!lstMobMenuItems.Contains(((XmlElement)bpcNodes[i]).GetAttribute("ID")))
+          xmlObj.RemoveChild(bpcNodes[i]);
     }
 
     /// <summary>

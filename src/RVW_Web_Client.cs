@@ -45,7 +45,7 @@ namespace Norvano.VW.Plf.Web.Core
         {
             XmlElement eTop = xDom.CreateElement(sElement);
             xDom.AppendChild(eTop);
-            xDom.Value = sValue;
+            eTop.InnerText = sValue;
             return eTop;
         }
 

@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Xml.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Norvano.VW.RT.Web.Core;
+
+namespace Norvano.VW.Plf.Web.Core
+{
+    public class PlfEzeeWizard
+    {
+        /// <summary>Runs a wizard service for the login user and returns its rows as JSON for the client.</summary>
+        public string ExecuteWizardRequest(ISessionManager oSessionManager, IContext ContextObject, string contentType, string serviceName)
+        {
+            HttpRequest request = HttpContext.Current.Request;
+
+            // request document: login context, the request's RVWRTQS_* values and the rows to save
+            XElement mtd = new XElement("trpi"
+                , new XAttribute("u", ContextObject.GetContextValue("SCT_LOGINUSER") ?? string.Empty)
+                , new XAttribute("ou", ContextObject.GetContextValue("SCT_LOGINOU") ?? string.Empty)
+                , new XAttribute("r", ContextObject.GetContextValue("SCT_LOGINROLE") ?? string.Empty)
+                , new XAttribute("l", ContextObject.GetContextValue("SCT_LOGINLANGID") ?? string.Empty));
+            foreach (string key in request.QueryString.AllKeys.Where(k => k != null && k.StartsWith("RVWRTQS_")))
+                mtd.Add(new XElement("p", new XAttribute("n", key), new XAttribute("v", request.QueryString[key])));
+
+            XElement saveRows = new XElement("rs");
+            if (contentType == "save_mapped_favorites")
+            {
+                request.InputStream.Position = 0;
+                FavoritesCategory favorites = JsonConvert.DeserializeObject<FavoritesCategory>(new StreamReader(request.InputStream).ReadToEnd());
+                if (favorites != null && favorites.FavoritesMap != null)
+                    foreach (FavoritesMap favorite in favorites.FavoritesMap)
+                        saveRows.Add(new XElement("r", JObject.FromObject(favorite).Properties().Select(p => new XAttribute(p.Name, p.Value.ToString()))));
+            }
+            else if (contentType == "setdeflaunch")
+            {
+                saveRows.Add(new XElement("r"
+                    , new XAttribute("cmpname", request.QueryString["RVWRTQS_COMPONENT"] ?? string.Empty)
+                    , new XAttribute("actname", request.QueryString["RVWRTQS_ACTIVITY"] ?? string.Empty)
+                    , new XAttribute("stilbo", request.QueryString["RVWRTQS_ILBO"] ?? string.Empty)));
+            }
+            mtd.Add(saveRows);
+
+            string outputXml = new PlfServiceExecutor().ExecuteService(mtd.ToString(), serviceName, (string)ContextObject.GetContextValue("SCT_SESSIONTOKEN"));
+            XElement answer = XElement.Parse(outputXml);
+            XElement message = answer.Elements("mi").Elements("msg").FirstOrDefault();
+            if (message != null)
+                return "[500,'" + (string)message.Attribute("ds") + "']";
+
+            var rows = answer.Elements("rs").Elements("r").Select(r => new JObject(r.Attributes().Select(a => new JProperty(a.Name.LocalName, a.Value)))).ToList();
+            switch (contentType)
+            {
+                case "menumap":
+                case "menusearch":
+                case "menutag":
+                    return JsonConvert.SerializeObject(new MenuCategory
+                    {
+                        menuGroup = rows.Select(r => r.ToObject<MenuMap>()).GroupBy(m => m.actcls ?? string.Empty)
+                                        .ToDictionary(g => g.Key, g => new MenuGroup { menuMap = g.ToList() })
+                    });
+
+                case "favorites":
+                case "fetch_mapped_favorites":
+                    return JsonConvert.SerializeObject(new FavoritesCategory { FavoritesMap = rows.Select(r => r.ToObject<FavoritesMap>()).ToList() });
+
+                default:
+                    return JsonConvert.SerializeObject(rows);
+            }
+        }
+    }
+}
