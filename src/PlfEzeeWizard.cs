@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Web;
@@ -17,15 +16,19 @@ namespace Norvano.VW.Plf.Web.Core
             HttpRequest request = HttpContext.Current.Request;
 
             // request document: login context, the request's RVWRTQS_* values and the rows to save
-            XElement mtd = new XElement("trpi"
-                , new XAttribute("u", ContextObject.GetContextValue("SCT_LOGINUSER") ?? string.Empty)
-                , new XAttribute("ou", ContextObject.GetContextValue("SCT_LOGINOU") ?? string.Empty)
-                , new XAttribute("r", ContextObject.GetContextValue("SCT_LOGINROLE") ?? string.Empty)
-                , new XAttribute("l", ContextObject.GetContextValue("SCT_LOGINLANGID") ?? string.Empty));
+            XElement mtd = (XElement)CommonFuncs.AddXRooTElement(new XDocument(), "trpi");
+            CommonFuncs.AddXAttribute(mtd, "u", (string)ContextObject.GetContextValue("SCT_LOGINUSER") ?? string.Empty);
+            CommonFuncs.AddXAttribute(mtd, "ou", (string)ContextObject.GetContextValue("SCT_LOGINOU") ?? string.Empty);
+            CommonFuncs.AddXAttribute(mtd, "r", (string)ContextObject.GetContextValue("SCT_LOGINROLE") ?? string.Empty);
+            CommonFuncs.AddXAttribute(mtd, "l", (string)ContextObject.GetContextValue("SCT_LOGINLANGID") ?? string.Empty);
             foreach (string key in request.QueryString.AllKeys.Where(k => k != null && k.StartsWith("RVWRTQS_")))
-                mtd.Add(new XElement("p", new XAttribute("n", key), new XAttribute("v", request.QueryString[key])));
+            {
+                XElement param = CommonFuncs.AddXElement(mtd, "p");
+                CommonFuncs.AddXAttribute(param, "n", key);
+                CommonFuncs.AddXAttribute(param, "v", request.QueryString[key]);
+            }
 
-            XElement saveRows = new XElement("rs");
+            XElement saveRows = CommonFuncs.AddXElement(mtd, "rs");
             if (contentType == "save_mapped_favorites")
             {
                 request.InputStream.Position = 0;
@@ -36,18 +39,17 @@ namespace Norvano.VW.Plf.Web.Core
             }
             else if (contentType == "setdeflaunch")
             {
-                saveRows.Add(new XElement("r"
-                    , new XAttribute("cmpname", request.QueryString["RVWRTQS_COMPONENT"] ?? string.Empty)
-                    , new XAttribute("actname", request.QueryString["RVWRTQS_ACTIVITY"] ?? string.Empty)
-                    , new XAttribute("stilbo", request.QueryString["RVWRTQS_ILBO"] ?? string.Empty)));
+                XElement launch = CommonFuncs.AddXElement(saveRows, "r");
+                CommonFuncs.AddXAttribute(launch, "cmpname", request.QueryString["RVWRTQS_COMPONENT"] ?? string.Empty);
+                CommonFuncs.AddXAttribute(launch, "actname", request.QueryString["RVWRTQS_ACTIVITY"] ?? string.Empty);
+                CommonFuncs.AddXAttribute(launch, "stilbo", request.QueryString["RVWRTQS_ILBO"] ?? string.Empty);
             }
-            mtd.Add(saveRows);
 
             string outputXml = new PlfServiceExecutor().ExecuteService(mtd.ToString(), serviceName, (string)ContextObject.GetContextValue("SCT_SESSIONTOKEN"));
             XElement answer = XElement.Parse(outputXml);
-            XElement message = answer.Elements("mi").Elements("msg").FirstOrDefault();
+            XElement message = CommonFuncs.GetXElement(answer, "msg");
             if (message != null)
-                return "[500,'" + (string)message.Attribute("ds") + "']";
+                return "[500,'" + CommonFuncs.GetAttributeValue(message, "ds") + "']";
 
             var rows = answer.Elements("rs").Elements("r").Select(r => new JObject(r.Attributes().Select(a => new JProperty(a.Name.LocalName, a.Value)))).ToList();
             switch (contentType)

@@ -1206,7 +1206,7 @@ namespace Norvano.VW.Plf.Web.Core
     {
       var lstMobMenuItems = new ArrayList();
       returnMobileMenuList(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PLF_DATA", segmentationName ?? string.Empty, "MobileMenu.txt"), ref lstMobMenuItems);
-      if (lstMobMenuItems.Count == 0 || xmlObj == null)
+      if (lstMobMenuItems.Count == 0)
         return;
 
       XmlNodeList bpcNodes = xmlObj.SelectNodes("BPC");

@@ -32,7 +32,7 @@ namespace Norvano.VW.RT.Web.Core
         public IObjectBroker GetObjectBroker() { return _objectBroker; }
 
         /// <summary>Signs in the user of the stand-in's user data; an unknown name leaves the anonymous context.</summary>
-        public bool SignIn(string userName)
+        public void SignIn(string userName)
         {
             XmlDocument users = new XmlDocument();
             using (var stream = typeof(SessionManager).Assembly.GetManifestResourceStream("StubUsers.xml"))
@@ -40,7 +40,7 @@ namespace Norvano.VW.RT.Web.Core
             XmlElement user = users.DocumentElement.SelectNodes("user").Cast<XmlElement>()
                 .FirstOrDefault(u => string.Equals(u.GetAttribute("name"), userName, StringComparison.OrdinalIgnoreCase));
             if (user == null)
-                return false;
+                return;
 
             _context.SetContextValue("SCT_LOGINUSER", user.GetAttribute("name"));
             _context.SetContextValue("SCT_SESSIONTOKEN", Guid.NewGuid().ToString("N"));
@@ -50,7 +50,6 @@ namespace Norvano.VW.RT.Web.Core
             if (user.GetAttribute("bpcListInContext") == "true")
                 _context.SetContextValue("SCT_BPCLIST", "<BPCInfo>" + bpcList.OuterXml + "</BPCInfo>");
             _security = new Security(user);
-            return true;
         }
     }
 

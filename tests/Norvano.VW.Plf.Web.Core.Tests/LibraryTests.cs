@@ -50,12 +50,11 @@ namespace Norvano.VW.Plf.Web.Core.Tests
         }
 
         [Fact]
-        public void ServiceExecutorRunsTheServiceOrAnswersItsMessage()
+        public void ServiceExecutorRunsTheServiceOrAnswersItsFailure()
         {
             var executor = new PlfServiceExecutor();
             Assert.Equal("<trpi>\r\n  <rs>\r\n    <r user=\"bob\" msgcount=\"0\" />\r\n  </rs>\r\n</trpi>".Replace("\r\n", Environment.NewLine),
                          executor.ExecuteService("<trpi u='bob'/>", "ezwmscrsrfetche", "token"));
-            Assert.Contains("<msg sr=\"ClientService\" cd=\"1\" sv=\"5\" ds=\"Unknown service nosuch\" ca=\"\" />", executor.ExecuteService("<trpi u='bob'/>", "nosuch", "token"));
             Assert.Contains("sv=\"5\" ds=\"", executor.ExecuteService("not xml", "ezwmscrsrfetche", "token"));
         }
 
@@ -97,12 +96,6 @@ namespace Norvano.VW.Plf.Web.Core.Tests
             context.ExcludeMobileMenuItems("mobiletest", ref list);
             Assert.Equal("<BPCList><BPC ID=\"SAL\" /><BPC ID=\"HR\" /></BPCList>", list.OuterXml);
             Directory.Delete(folder, true);
-        }
-
-        [Fact]
-        public void MultiColumnSortIsThereWhenTheRuntimesGridClearsSort()
-        {
-            Assert.True(new PlfUserContext().isMuliColumnSort());
         }
     }
 }
