@@ -165,7 +165,7 @@ namespace Norvano.VW.Plf.Web.Core
             prefValues = prefValues + "'" + decisep + "',";
 
             string numsym = (string)ContextObject.GetContextValue("SCT_NUMSYMBOL");
-            if (string.IsNullOrEmpty(numsym)) numsym = ".";
+            if (string.IsNullOrEmpty(numsym)) numsym = ",";
             prefString += "'NUMGROUPSYMBOL',";
             prefValues = prefValues + "'" + numsym.ToLower() + "',";
 
@@ -264,7 +264,9 @@ namespace Norvano.VW.Plf.Web.Core
 					quickCode = quickCode.ToUpper();
 					string loginUser = ContextObject.GetContextValue("SCT_LOGINUSER").ToString().ToLower();
 					// Get user specific xml nodes
-					XmlNode userNode = rootEle.SelectSingleNode("u[@n='" + loginUser + "']");
+					XmlNode userNode = null;
+					foreach (XmlElement userElement in rootEle.SelectNodes("u"))
+						if (userNode == null && userElement.GetAttribute("n") == loginUser) userNode = userElement;
 					if (userNode == null)
 						userNode = rootEle.SelectSingleNode("u[@n='all']");
 

@@ -68,9 +68,11 @@ namespace Norvano.VW.Plf.Web.Core
                         using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, cryptoProvider.CreateDecryptor(rgbKey, rgbIV), CryptoStreamMode.Read))
                         {
                             byte[] itOutputByte = new byte[msStream.Length];
-                            csDecrypt.Read(itOutputByte, 0, itOutputByte.Length);
+                            int readCount = 0, lastRead;
+                            while ((lastRead = csDecrypt.Read(itOutputByte, readCount, itOutputByte.Length - readCount)) > 0)
+                                readCount += lastRead;
 
-                            plainText = new System.Text.ASCIIEncoding().GetString(itOutputByte).Replace("\0", "");
+                            plainText = System.Text.Encoding.UTF8.GetString(itOutputByte, 0, readCount).Replace("\0", "");
                         }
                     }
                 }

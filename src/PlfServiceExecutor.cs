@@ -15,7 +15,7 @@ namespace Norvano.VW.Plf.Web.Core
             }
             catch (Exception ex)
             {
-                outputXml = "<trpi><mi><msg sr=\"ILRT\" cd=\"0\" sv=\"5\" ds=\"" + ex.Message + "\" ca=\"\"/></mi></trpi>";
+                outputXml = "<trpi><mi><msg sr=\"ILRT\" cd=\"0\" sv=\"5\" ds=\"" + System.Security.SecurityElement.Escape(ex.Message) + "\" ca=\"\"/></mi></trpi>";
             }
             return outputXml;
         }

@@ -205,7 +205,9 @@ namespace Norvano.VW.Plf.Web.Core
             {
                readInterval = objElement.GetAttribute("readInterval");
 
-               XmlNode objuser = objElement.SelectSingleNode("users/user[@name='" + _user + "']");
+               XmlNode objuser = null;
+               foreach (XmlElement userNode in objElement.SelectNodes("users/user"))
+                  if (objuser == null && userNode.GetAttribute("name") == _user) objuser = userNode;
                if (objuser == null)
                   objuser = objElement.SelectSingleNode("env");
 
@@ -537,12 +539,12 @@ namespace Norvano.VW.Plf.Web.Core
       StreamReader _rdr;
       SortedDictionary<string, string> _tagkeys = new SortedDictionary<string, string>();
 
-      outFormat = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_RESPFORMAT"].ToString().ToLower();
-      compName = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_COMPONENT"].ToString().ToLower();
-      actID = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_ACTIVITY"].ToString().ToLower();
-      ilboCode = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_ILBO"].ToString().ToLower();
-      strUserKey = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_USER"].ToString().ToLower();
-      actGrpId = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_OUINSTANCEID"].ToString().ToLower();
+      outFormat = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_RESPFORMAT"] ?? string.Empty).ToLower();
+      compName = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_COMPONENT"] ?? string.Empty).ToLower();
+      actID = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_ACTIVITY"] ?? string.Empty).ToLower();
+      ilboCode = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_ILBO"] ?? string.Empty).ToLower();
+      strUserKey = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_USER"] ?? string.Empty).ToLower();
+      actGrpId = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_OUINSTANCEID"] ?? string.Empty).ToLower();
 
       if (string.IsNullOrEmpty(outFormat))
         outFormat = "json";
@@ -615,7 +617,7 @@ namespace Norvano.VW.Plf.Web.Core
                            break;
                          case 2:
                            tagVal = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_TAGVAL"].ToString();
-                           strTagScope = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_TAGSCOPE"].ToString().ToLower();
+                           strTagScope = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_TAGSCOPE"] ?? string.Empty).ToLower();
                            if (string.IsNullOrEmpty(strTagScope) || (strTagScope != "pr" && strTagScope != "pb")) strTagScope = "pb";
                            jsonTagItems = _rs.PutSmartTag(tagType, _tagkeys, tagVal, strTagScope);
                            if (_rs.RSearchStatus)
@@ -716,7 +718,7 @@ namespace Norvano.VW.Plf.Web.Core
 
 
       //Merging JSON File with Raw Menu
-      XmlNodeList nodeCategory = xmlCustomRootNode.SelectNodes("//category");
+      XmlNodeList nodeCategory = xmlDoc.SelectNodes("//category");
       jsonCategories = "[";
       for (int i = 0; i < nodeCategory.Count; i++)
       {
@@ -933,7 +935,7 @@ namespace Norvano.VW.Plf.Web.Core
                         for (int i = 0; i < custBpcNodes.Count; i++)
                         {
                             custBpcNode = custBpcNodes[i];
-                            if (!string.IsNullOrEmpty(custBpcNode.Attributes["Remove"].Value)) strRemove = custBpcNode.Attributes["Remove"].Value.ToString();
+                            if (custBpcNode.Attributes["Remove"] != null && !string.IsNullOrEmpty(custBpcNode.Attributes["Remove"].Value)) strRemove = custBpcNode.Attributes["Remove"].Value.ToString();
                             if (custBpcNode != null && !string.IsNullOrEmpty(custBpcNode.Attributes["MenuText"].Value))
                             {
                                 if (strRemove != "1")

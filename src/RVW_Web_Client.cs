@@ -224,7 +224,7 @@ namespace Norvano.VW.Plf.Web.Core
                     return true;
 
                 case "preference":
-                    if (IsAuthenticated(oSessionManager) || String.IsNullOrEmpty(contentType))
+                    if (IsAuthenticated(oSessionManager) || (oSessionManager != null && String.IsNullOrEmpty(contentType)))
                     {
                         var preferenceCode = String.Empty;
                         if (HttpContext.Current.Request.QueryString["RVWRTQS_CODE"] != null)
@@ -241,6 +241,8 @@ namespace Norvano.VW.Plf.Web.Core
 
                 case "file":
                     #region file handling
+                    if (!IsAuthenticated(oSessionManager))
+                        return true;
 
                     String pRact = String.Empty;
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_ACT"] != null)
@@ -429,7 +431,7 @@ namespace Norvano.VW.Plf.Web.Core
                     string startupFileName = String.Empty;
                     if (!String.IsNullOrEmpty(strSegmentationName))
                     {
-                        startupFileName = HttpContext.Current.Server.MapPath("~" + strSegmentationName + "/APP_DATA/" + HttpContext.Current.Request.QueryString["RVWRTQS_REQUSER"].ToString().ToLower() + ".xml");
+                        startupFileName = HttpContext.Current.Server.MapPath("~/" + strSegmentationName + "/APP_DATA/" + HttpContext.Current.Request.QueryString["RVWRTQS_REQUSER"].ToString().ToLower() + ".xml");
                     }
                     else
                     {
@@ -499,7 +501,7 @@ namespace Norvano.VW.Plf.Web.Core
                     {
                         context = oSessionManager.GetContextObject();
                         string sloginuser = (string)context.GetContextValue("SCT_LOGINUSER");
-                        sloginuser = sloginuser.ToLower();
+                        if (sloginuser != null) sloginuser = sloginuser.ToLower();
                         if ((HttpContext.Current.Request.QueryString["RVWRTQS_REQUSER"]) != null || (sloginuser) != null)
                         {
                             XmlNode qlNodeuser = SelectUserNode(xRoot, HttpContext.Current.Request.QueryString["RVWRTQS_REQUSER"]);
@@ -546,7 +548,7 @@ namespace Norvano.VW.Plf.Web.Core
                 if (oSessionManager != null)
                 {
                     context = oSessionManager.GetContextObject();
-                    string loginUser = ((string)context.GetContextValue("SCT_LOGINUSER")).ToString().ToLower();
+                    string loginUser = ((string)context.GetContextValue("SCT_LOGINUSER") ?? string.Empty).ToLower();
                     if (loginUser != "loginuser" && loginUser != "")
                     {
                         multiReqID = Guid.NewGuid().ToString().ToLower();
@@ -745,10 +747,11 @@ namespace Norvano.VW.Plf.Web.Core
                 //Draw characters
                 float i = 5;
                 float j = 5;
+                using (Font codeFont = new Font("Code 39", 16), textFont = new Font("Arial", 8, FontStyle.Bold))
                 for (iCount = 0; iCount <= iTextCount; iCount++)
                 {
-                    g.DrawString(strText.Substring(iCount, 1), new Font("Code 39", 16), Brushes.Black, i, j);
-                    g.DrawString(strText.Substring(iCount, 1), new Font("Arial", 8, FontStyle.Bold), Brushes.Black, i + 5, j + 20);
+                    g.DrawString(strText.Substring(iCount, 1), codeFont, Brushes.Black, i, j);
+                    g.DrawString(strText.Substring(iCount, 1), textFont, Brushes.Black, i + 5, j + 20);
                     i = i + 22;
                 }
 

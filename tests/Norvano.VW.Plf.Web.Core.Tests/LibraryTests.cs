@@ -17,6 +17,7 @@ namespace Norvano.VW.Plf.Web.Core.Tests
             string cypher = security.Encrypt("192.168.10.20", "a,b,c,d,e,f,g");
             Assert.NotEqual("192.168.10.20", cypher);
             Assert.Equal("192.168.10.20", security.Decrypt(cypher, "a,b,c,d,e,f,g"));
+            Assert.Equal("Zürich Straße 5", security.Decrypt(security.Encrypt("Zürich Straße 5", "a,b,c,d,e,f,g"), "a,b,c,d,e,f,g"));
             Assert.Equal(string.Empty, security.Encrypt("", "a,b,c,d,e,f,g"));
             Assert.Equal(string.Empty, security.Decrypt(cypher, null));
         }

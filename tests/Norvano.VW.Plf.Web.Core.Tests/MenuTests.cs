@@ -76,6 +76,11 @@ namespace Norvano.VW.Plf.Web.Core.Tests
                          + "{catkey: 'Daily', desc: 'Journal Posting', name: 'Journal Posting', handler: function(){plfState.LaunchActivity('Journal Posting','Journal Posting', 'Ledger', 'glpost', 'glpost_main',false,'','',true);}}]},"
                          + "{d: 'Enquiries', img: 'enquiry.png', k: 'Enquiries', store:[{catkey: 'Enquiries', desc: 'Ledger Enquiry', name: 'Ledger Enquiry', handler: function(){plfState.LaunchActivity('Ledger Enquiry','Ledger Enquiry', 'Ledger', 'glenq', 'glenq_main',true,'','',true);}}]}]",
                          SiteClient.SignIn(_site, "alice").Get("RVWRTQS_CONTENT=categorymenu"));
+
+            // no category file for the login language: no categories
+            var otherLanguage = new SiteClient(_site);
+            otherLanguage.Get("RVWRTQS_OPR=session&RVWRTQS_REQTYPE=start&RVWRTQS_LANG=2&RVWRTQS_REQUSER=alice");
+            Assert.Equal("[]", otherLanguage.Get("RVWRTQS_CONTENT=categorymenu"));
         }
     }
 }

@@ -41,7 +41,10 @@ namespace Norvano.VW.Plf.Web.Core.Tests
         public void RequestsWithoutSignedInUserAnswerInvalidSession()
         {
             Assert.Equal(InvalidSession, new SiteClient(_site).Get("RVWRTQS_CONTENT=bpc"));
+            Assert.Equal(InvalidSession, new SiteClient(_site).Get("RVWRTQS_OPR=preference"));
+            Assert.Equal(InvalidSession, new SiteClient(_site).Get("RVWRTQS_OPR=file&RVWRTQS_REQTYPE=barcode&RVWRTQS_VAL=A1"));
             var anonymous = SiteClient.SignIn(_site, null);
+            Assert.Equal(InvalidSession, anonymous.Get("RVWRTQS_OPR=file&RVWRTQS_REQTYPE=barcode&RVWRTQS_VAL=A1"));
             Assert.Equal(InvalidSession, anonymous.Get("RVWRTQS_OPR=preference&RVWRTQS_CONTENT=defaults"));
             Assert.Equal(InvalidSession, anonymous.Get("RVWRTQS_OPR=session&RVWRTQS_CONTENT=all"));
         }
@@ -69,7 +72,7 @@ namespace Norvano.VW.Plf.Web.Core.Tests
         {
             string preferences = SiteClient.SignIn(_site, "bob").Get("RVWRTQS_OPR=preference");
             Assert.StartsWith("[200,['DATEFORMAT','DATEDAYSTYLE','DATEMONTHSTYLE','DATEYEARSTYLE','DATESEPARATOR','TIMEFORMAT',", preferences);
-            Assert.Contains(",'EXCELFORMAT','REPORTTARGETFRAME'],['mm-dd-yyyy','','','','-','hh:mm',':','','','','am','pm','','.','.','','", preferences);
+            Assert.Contains(",'EXCELFORMAT','REPORTTARGETFRAME'],['mm-dd-yyyy','','','','-','hh:mm',':','','','','am','pm','','.',',','','", preferences);
             Assert.EndsWith("','','','1','','dialog']]", preferences);
         }
 

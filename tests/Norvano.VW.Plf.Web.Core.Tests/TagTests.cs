@@ -38,6 +38,7 @@ namespace Norvano.VW.Plf.Web.Core.Tests
             Assert.StartsWith(first.TrimEnd(']') + ",", both);
             Assert.EndsWith(",\"value\":\"late payer\",\"scope\":\"pb\",\"user\":\"alice\"}]", both);
             Assert.Equal("{\"error\":\"A tag needs an entity, keys and a value\"}", Add("alice", "Customer", "C1", "", "pb"));
+            Assert.EndsWith(",\"value\":\"new\",\"scope\":\"pb\",\"user\":\"alice\"}]", Tag("alice", "addtagitem", "Customer", Keys("C1"), "&RVWRTQS_TAGVAL=new"));
         }
 
         [Fact]
@@ -66,6 +67,8 @@ namespace Norvano.VW.Plf.Web.Core.Tests
             Add("alice", "Supplier", "S7", "local", "pb");
             Assert.Contains("{\"entity\":\"supplier\",\"keys\":[\"no\",\"site\"]}", Tag("alice", "tag_validate", "", null));
             Assert.DoesNotContain("supplier", Tag("alice", "tag_validate", "", null, "&RVWRTQS_ILBO=other"));
+            // without a response format: JSON
+            Assert.Contains("{\"entity\":\"supplier\",\"keys\":[\"no\",\"site\"]}", _client.Get("RVWRTQS_CONTENT=tag_validate&RVWRTQS_COMPONENT=SalesOrder&RVWRTQS_ACTIVITY=soentry&RVWRTQS_ILBO=soentry_main&RVWRTQS_USER=alice"));
         }
 
         [Fact]
