@@ -264,9 +264,7 @@ namespace Norvano.VW.Plf.Web.Core
 					quickCode = quickCode.ToUpper();
 					string loginUser = ContextObject.GetContextValue("SCT_LOGINUSER").ToString().ToLower();
 					// Get user specific xml nodes
-					XmlNode userNode = null;
-					foreach (XmlElement userElement in rootEle.SelectNodes("u"))
-						if (userNode == null && userElement.GetAttribute("n") == loginUser) userNode = userElement;
+					XmlNode userNode = PlfAactionHandler.SelectUserNode(rootEle, loginUser);
 					if (userNode == null)
 						userNode = rootEle.SelectSingleNode("u[@n='all']");
 

@@ -361,7 +361,7 @@ namespace Norvano.VW.Plf.Web.Core
             return "";
         }
 
-        private XmlNode SelectUserNode(XmlElement xRoot, string userName)
+        internal static XmlNode SelectUserNode(XmlElement xRoot, string userName)
         {
             foreach (XmlNode userNode in xRoot.SelectNodes("u"))
             {
