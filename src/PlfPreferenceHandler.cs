@@ -15,11 +15,11 @@ namespace Norvano.VW.Plf.Web.Core
         {
             string output = string.Empty;
             string ilCode = string.Empty;
-            string acKey = string.Empty;
+            string loginUser = string.Empty;
             string logInUserToTest = string.Empty;
-            string lngId = string.Empty;
-            string ouT = string.Empty;
-            string roleT = string.Empty;
+            string langId = string.Empty;
+            string ou = string.Empty;
+            string role = string.Empty;
             IContext context = oSessionManager.GetContextObject();
 
             switch (contentType)
@@ -29,22 +29,18 @@ namespace Norvano.VW.Plf.Web.Core
                     if (context.GetContextValue("SCT_QUICKLAUNCH_COMPONENT") != null)
                         comCode = context.GetContextValue("SCT_QUICKLAUNCH_COMPONENT") as string;
                     string screenCode = context.GetContextValue("SCT_QUICKLAUNCH_ACTIVITY") as string;
-                    string iLBOd = context.GetContextValue("SCT_QUICKLAUNCH_ILBO") as string;
+                    string ilboCode = context.GetContextValue("SCT_QUICKLAUNCH_ILBO") as string;
                     string extended = string.Empty;
                     if (context.GetContextValue("SCT_QUICKLAUNCH_EXTENDED") != null)
                         extended = context.GetContextValue("SCT_QUICKLAUNCH_EXTENDED").ToString();
-                    // Set default responses for UI in content handler
-                    string implicitLaunch = "";
-
-                    if (!string.IsNullOrEmpty(screenCode) && !string.IsNullOrEmpty(iLBOd))
+                    if (!string.IsNullOrEmpty(screenCode) && !string.IsNullOrEmpty(ilboCode))
                     { 
-                    acKey = (string)context.GetContextValue("SCT_LOGINUSER");
-                      lngId = (string)context.GetContextValue("SCT_LOGINLANGID");
-                      ouT = (string)context.GetContextValue("SCT_LOGINOU");
-                      roleT = (string)context.GetContextValue("SCT_LOGINROLE");
+                    loginUser = (string)context.GetContextValue("SCT_LOGINUSER");
+                      langId = (string)context.GetContextValue("SCT_LOGINLANGID");
+                      ou = (string)context.GetContextValue("SCT_LOGINOU");
+                      role = (string)context.GetContextValue("SCT_LOGINROLE");
 
-                    ilCode = "";
-                    ilCode = acKey + ":" + lngId + ":" + ouT + ":" + roleT + ":"+screenCode + ":" + iLBOd + ":" + extended;
+                    ilCode = loginUser + ":" + langId + ":" + ou + ":" + role + ":"+screenCode + ":" + ilboCode + ":" + extended;
                     context.SetContextValue("SCT_CR_QLACT_IL", ilCode);
                     }
                     else
@@ -53,17 +49,17 @@ namespace Norvano.VW.Plf.Web.Core
                         
                         if (!string.IsNullOrEmpty(ilCode))
                         {
-                        acKey = (string)context.GetContextValue("SCT_LOGINUSER");
-                        lngId = (string)context.GetContextValue("SCT_LOGINLANGID");
-                        ouT = (string)context.GetContextValue("SCT_LOGINOU");
-                        roleT = (string)context.GetContextValue("SCT_LOGINROLE");
+                        loginUser = (string)context.GetContextValue("SCT_LOGINUSER");
+                        langId = (string)context.GetContextValue("SCT_LOGINLANGID");
+                        ou = (string)context.GetContextValue("SCT_LOGINOU");
+                        role = (string)context.GetContextValue("SCT_LOGINROLE");
 
-                        logInUserToTest = acKey + ":" + lngId + ":" + ouT + ":" + roleT + ":";
+                        logInUserToTest = loginUser + ":" + langId + ":" + ou + ":" + role + ":";
 
                         if (ilCode.IndexOf(logInUserToTest) > -1) //if user is same as defined in SCT_CR_QLACT_IL
                         {
                             screenCode = ilCode.Split(':')[4];
-                            iLBOd = ilCode.Split(':')[5];
+                            ilboCode = ilCode.Split(':')[5];
                             extended = ilCode.Split(':')[6];
                         }
                     }
@@ -73,22 +69,20 @@ namespace Norvano.VW.Plf.Web.Core
                     context.SetContextValue("SCT_QUICKLAUNCH_EXTENDED", "");
 
 
-                    output = "[200,'" + screenCode + "','" + iLBOd  +"','" + extended.ToLower() + "','" + comCode.ToLower() + "']";
-                    if (!string.IsNullOrEmpty(implicitLaunch))
-                        output = output.Replace("]", ",'','" + implicitLaunch + "']");
+                    output = "[200,'" + screenCode + "','" + ilboCode  +"','" + extended.ToLower() + "','" + comCode.ToLower() + "']";
                     break;
 
                 case "ql":
                     output = this.GetDataForQuickCode(context, quickCode);
                     break;
                 default:
-                    output = this.GetUserPreferencese(context);
+                    output = this.GetUserPreferences(context);
                     break;
             }
             return output;
         }
 
-        private string GetUserPreferencese(IContext ContextObject)
+        private string GetUserPreferences(IContext ContextObject)
         {
             string prefString = "[";
             string prefValues = "[";
@@ -273,20 +267,19 @@ namespace Norvano.VW.Plf.Web.Core
 						XmlElement codeElement = (XmlElement)userNode.SelectSingleNode("d[@c='" + quickCode + "']");
 						if (codeElement != null)
 						{
-							string comp_code = codeElement.GetAttribute("cn");
-							string act_code = codeElement.GetAttribute("ac");
+							string compCode = codeElement.GetAttribute("cn");
+							string actCode = codeElement.GetAttribute("ac");
 							string icon = codeElement.GetAttribute("ic");
                             string extended = codeElement.GetAttribute("edk");
 							// Populate BPC , if BPC value is not present in context
 							if (ContextObject.GetContextValue("SCT_BPCLIST") == null)
 							{
 								PlfUserContext plfUserContext = new PlfUserContext();
-								string chkBPC = string.Empty;
-								chkBPC = plfUserContext.BuildBpcExt(oSessionManager, ContextObject);
+								plfUserContext.BuildBpcExt(oSessionManager, ContextObject);
 							}
 
-							if (this.ValidateActivity(ContextObject, comp_code, act_code))
-								return "[200,'" + comp_code + "','" + act_code + "','" + icon + "'," + extended + "]";
+							if (this.ValidateActivity(ContextObject, compCode, actCode))
+								return "[200,'" + compCode + "','" + actCode + "','" + icon + "'," + extended + "]";
 							else
 								return "Requested screen is not authorized to access.";
 						}
@@ -337,7 +330,7 @@ namespace Norvano.VW.Plf.Web.Core
 			if (bpcElement != null)
 			{
 				// Find the component and activity. Return true if found else return false
-				return bpcElement.SelectSingleNode("BPC/Component[@CompName='" + component + "']/Activity[@ActID='" + activity + "']") != null ? true : false;
+				return bpcElement.SelectSingleNode("BPC/Component[@CompName='" + component + "']/Activity[@ActID='" + activity + "']") != null;
 			}
 
 			return false;
