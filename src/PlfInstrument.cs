@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Diagnostics;
 using System.Xml.Serialization;
 using Norvano.VW.RT.Web.Core;
-using GA = Norvano.VW.RT.Web.Core;
 
 namespace Norvano.VW.Plf.Web.Core
 {
@@ -25,14 +24,12 @@ namespace Norvano.VW.Plf.Web.Core
 
                 if (xDom.DocumentElement != null) {
                     String serverAddress = HttpContext.Current.Request.ServerVariables["LOCAL_ADDR"];
-                    String hostAddress = HttpContext.Current.Request.ServerVariables["REMOTE_HOST"];
+                    String clientAddress = HttpContext.Current.Request.ServerVariables["REMOTE_HOST"];
 
                     String userName = xDom.DocumentElement.GetAttribute("u");
                     String roleName = xDom.DocumentElement.GetAttribute("r");
                     String ouInstance = xDom.DocumentElement.GetAttribute("ou");
-                    String localTime = xDom.DocumentElement.GetAttribute("l");
-                    String pkey = xDom.DocumentElement.GetAttribute("key");
-                    String messageToWrite = string.Empty;
+                    String messageKey = xDom.DocumentElement.GetAttribute("key");
                     String currentTime = DateTime.Now.ToString();
                     XmlElement eMessage;
                     string sLogFilePath = string.Empty;
@@ -44,23 +41,23 @@ namespace Norvano.VW.Plf.Web.Core
                     {
                         sLogFilePath = HttpContext.Current.Server.MapPath("~/PlfLogs/PlfSystem.log");
                     }
-                    String delimiter = string.Empty;
+                    String logLine = string.Empty;
                     for (int i = 0; i < xDom.DocumentElement.ChildNodes.Count; i++) {
                         eMessage = (XmlElement)xDom.DocumentElement.ChildNodes[i];
                         if (eMessage != null) {
-                            delimiter = String.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}\t{8}\t{9}"
-                                                             , pkey
+                            logLine = String.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}\t{7}\t{8}\t{9}"
+                                                             , messageKey
                                                              , userName
                                                              , roleName
                                                              , ouInstance
                                                              , currentTime
-                                                             , hostAddress
+                                                             , clientAddress
                                                              , serverAddress
                                                              , eMessage.GetAttribute("c")
                                                              , eMessage.GetAttribute("sv")
                                                              , eMessage.GetAttribute("ds"));
 													
-                            InternalWriteToLogFile(sLogFilePath, delimiter, string.Empty);
+                            InternalWriteToLogFile(sLogFilePath, logLine, string.Empty);
                         }
                     }
                 }
@@ -147,9 +144,8 @@ namespace Norvano.VW.Plf.Web.Core
                         logFileWriter.WriteLine("Copyright (C) Norvano Systems Ltd. 2008. All rights reserved.");
                         logFileWriter.WriteLine();
 
-                        String logHeader = String.Format("#MessageKey\t#UserName\t#RoleName\t#OuInstance\t#Time" +
-                                                        "\t#Client\t#Host\t#MessageId\t#Severity\t#Message(s)"
-                                                            );
+                        String logHeader = "#MessageKey\t#UserName\t#RoleName\t#OuInstance\t#Time" +
+                                                        "\t#Client\t#Host\t#MessageId\t#Severity\t#Message(s)";
                         logFileWriter.WriteLine(logHeader);
                         logFileWriter.Close();
                     }
