@@ -194,10 +194,6 @@ namespace Norvano.VW.Plf.Web.Core
             _responseType = string.Empty;
             _responseData = null;
             _attachmentName = string.Empty;
-            if (_responseData != null)
-            {
-                _responseData = null;
-            }
         }
 
         public bool ProcessRequestExtJs(string userInterfaceID, string contentType, string requestType, string operationType, string environmentType, string langId, params object[] reserved)
@@ -228,7 +224,7 @@ namespace Norvano.VW.Plf.Web.Core
                     {
                         var preferenceCode = String.Empty;
                         if (HttpContext.Current.Request.QueryString["RVWRTQS_CODE"] != null)
-                            preferenceCode = (String)HttpContext.Current.Request.QueryString["RVWRTQS_CODE"];
+                            preferenceCode = HttpContext.Current.Request.QueryString["RVWRTQS_CODE"];
                         
                         var pHandler = new PlfPreferenceHandler();
                         _responseData = pHandler.GetResponse(oSessionManager, contentType, preferenceCode);
@@ -244,37 +240,37 @@ namespace Norvano.VW.Plf.Web.Core
                     if (!IsAuthenticated(oSessionManager))
                         return true;
 
-                    String pRact = String.Empty;
+                    String activityName = String.Empty;
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_ACT"] != null)
-                        pRact = (String)HttpContext.Current.Request.QueryString["RVWRTQS_ACT"];
+                        activityName = HttpContext.Current.Request.QueryString["RVWRTQS_ACT"];
 
                     String filterILBOName = String.Empty;
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_ILBO"] != null)
-                        filterILBOName = (String)HttpContext.Current.Request.QueryString["RVWRTQS_ILBO"];
+                        filterILBOName = HttpContext.Current.Request.QueryString["RVWRTQS_ILBO"];
 
                     String filterControlName = String.Empty;
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_CN"] != null)
-                        filterControlName = (String)HttpContext.Current.Request.QueryString["RVWRTQS_CN"];
+                        filterControlName = HttpContext.Current.Request.QueryString["RVWRTQS_CN"];
 
                     String filterRowNo = String.Empty;
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_CROW"] != null)
-                        filterRowNo = (String)HttpContext.Current.Request.QueryString["RVWRTQS_CROW"];
+                        filterRowNo = HttpContext.Current.Request.QueryString["RVWRTQS_CROW"];
 
                     String activeView = String.Empty;
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_SVIEW"] != null)
-                        activeView = (String)HttpContext.Current.Request.QueryString["RVWRTQS_SVIEW"];
+                        activeView = HttpContext.Current.Request.QueryString["RVWRTQS_SVIEW"];
 
                     String destView = String.Empty;
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_DVIEW"] != null)
-                        destView = (String)HttpContext.Current.Request.QueryString["RVWRTQS_DVIEW"];
+                        destView = HttpContext.Current.Request.QueryString["RVWRTQS_DVIEW"];
 
                     String filterMode = string.Empty;
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_MODE"] != null)
-                        filterMode = (String)HttpContext.Current.Request.QueryString["RVWRTQS_MODE"];
+                        filterMode = HttpContext.Current.Request.QueryString["RVWRTQS_MODE"];
 
                     String storePath = String.Empty;
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_STOREPATH"] != null)
-                        storePath = (String)HttpContext.Current.Request.QueryString["RVWRTQS_STOREPATH"];
+                        storePath = HttpContext.Current.Request.QueryString["RVWRTQS_STOREPATH"];
 
                     var fileProcessor = new PlfFileProcessor();
                     var responseParams = String.Empty;
@@ -283,7 +279,7 @@ namespace Norvano.VW.Plf.Web.Core
                                         , userInterfaceID
                                         , contentType
                                         , requestType
-                                        , pRact
+                                        , activityName
                                         , filterILBOName
                                         , string.Empty
                                         , filterControlName
@@ -431,11 +427,11 @@ namespace Norvano.VW.Plf.Web.Core
                     string startupFileName = String.Empty;
                     if (!String.IsNullOrEmpty(strSegmentationName))
                     {
-                        startupFileName = HttpContext.Current.Server.MapPath("~/" + strSegmentationName + "/APP_DATA/" + HttpContext.Current.Request.QueryString["RVWRTQS_REQUSER"].ToString().ToLower() + ".xml");
+                        startupFileName = HttpContext.Current.Server.MapPath("~/" + strSegmentationName + "/APP_DATA/" + HttpContext.Current.Request.QueryString["RVWRTQS_REQUSER"].ToLower() + ".xml");
                     }
                     else
                     {
-                        startupFileName = HttpContext.Current.Server.MapPath("~/APP_DATA/" + HttpContext.Current.Request.QueryString["RVWRTQS_REQUSER"].ToString().ToLower() + ".xml");
+                        startupFileName = HttpContext.Current.Server.MapPath("~/APP_DATA/" + HttpContext.Current.Request.QueryString["RVWRTQS_REQUSER"].ToLower() + ".xml");
 
                     }
                     if (File.Exists(startupFileName))
@@ -593,10 +589,10 @@ namespace Norvano.VW.Plf.Web.Core
                 string bpcParam = string.Empty;
 
                 if (HttpContext.Current.Request.QueryString["RVWRTQS_BPCID"] != null)
-                    bpcToResolveID = HttpContext.Current.Request.QueryString["RVWRTQS_BPCID"].ToString();
+                    bpcToResolveID = HttpContext.Current.Request.QueryString["RVWRTQS_BPCID"];
 
                 if (HttpContext.Current.Request.QueryString["RVWRTQS_BPCTEXT"] != null)
-                    bpcParam = HttpContext.Current.Request.QueryString["RVWRTQS_BPCTEXT"].ToString();
+                    bpcParam = HttpContext.Current.Request.QueryString["RVWRTQS_BPCTEXT"];
 
                 var sHandler = new PlfUserContext();
                 strMessage = sHandler.GetResponse(oSessionManager, contentType, bpcToResolveID, bpcParam);
@@ -652,14 +648,14 @@ namespace Norvano.VW.Plf.Web.Core
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_LENGTH"] != null)
                         strLength = HttpContext.Current.Request.QueryString["RVWRTQS_LENGTH"];
 
-                    String controlValu = String.Empty;
+                    String controlValue = String.Empty;
                     if (HttpContext.Current.Request.QueryString["RVWRTQS_VAL"] != null)
-                        controlValu = HttpContext.Current.Request.QueryString["RVWRTQS_VAL"];
+                        controlValue = HttpContext.Current.Request.QueryString["RVWRTQS_VAL"];
                     else
-                        controlValu = filterControl.GetControlValue(controlName);
+                        controlValue = filterControl.GetControlValue(controlName);
 
-                    if (!String.IsNullOrEmpty(controlValu))
-                        return GenerateImage(controlValu, strLength, out responseParams);
+                    if (!String.IsNullOrEmpty(controlValue))
+                        return GenerateImage(controlValue, strLength, out responseParams);
 
                     break;
             }
