@@ -23,7 +23,7 @@ namespace Norvano.VW.Plf.Web.Core
      public string GetResponse(ISessionManager oSessionManager, string contentType, string BpcId, string BpcText)
      {
         string responseContent = string.Empty;
-        IContext ContextObject = (IContext)oSessionManager.GetContextObject();  
+        IContext ContextObject = oSessionManager.GetContextObject();  
          string SegmentationName = CommonFuncs.GetSegmentationName();
         PlfEzeeWizard oPlfWizardExtension = new PlfEzeeWizard();
 
@@ -47,8 +47,8 @@ namespace Norvano.VW.Plf.Web.Core
               string ou = (string)ContextObject.GetContextValue("SCT_LOGINOU");
               string role = (string)ContextObject.GetContextValue("SCT_LOGINROLE");
               string langdesc = (string)ContextObject.GetContextValue("SCT_LOGINLANGDESC");
-              string encrypedpass = (string)ContextObject.GetContextValue("SCT_PASSWORD");
-              string outDescription = (string)ContextObject.GetContextValue("SCT_LOGINUSERDESC");
+              string encryptedPassword = (string)ContextObject.GetContextValue("SCT_PASSWORD");
+              string userDescription = (string)ContextObject.GetContextValue("SCT_LOGINUSERDESC");
               string intermPortalLaunch = (string)ContextObject.GetContextValue("SCT_PORTAL_INTERM_LAUNCH");
               string launchMode = (string)ContextObject.GetContextValue("SCT_LAUNCH_MODE");
               if (String.IsNullOrEmpty(launchMode))
@@ -69,26 +69,26 @@ namespace Norvano.VW.Plf.Web.Core
                 string ftlogin = string.Empty;
 
                 //DataWizard variables
-                string ftFlag0 = (ContextObject.GetContextValue("SCT_FIRSTTIMELOGIN")) as string;
-                string ftFlag1 = (ContextObject.GetContextValue("SCT_LDAP_FIRSTTIMELOGIN")) as string;
+                string firstTimeLogin = (ContextObject.GetContextValue("SCT_FIRSTTIMELOGIN")) as string;
+                string ldapFirstTimeLogin = (ContextObject.GetContextValue("SCT_LDAP_FIRSTTIMELOGIN")) as string;
                 string enableTC = WConfig.GetAppSettings("EnableTC");
 
 
-                if (ftFlag0 == "0" || ftFlag1 == "0")
+                if (firstTimeLogin == "0" || ldapFirstTimeLogin == "0")
                     ftlogin = "0";
                 string dwServerName = WConfig.GetAppSettings("DWServerName");
                 string dwPortNo = WConfig.GetAppSettings("DWPortNo");
                 string dwVirtualDirName = WConfig.GetAppSettings("DWVirtualDirName");
                
-                string _portlets_available = (string)ContextObject.GetContextValue("SCT_PORTLETSAVAILABLE");
+                string portletsAvailable = (string)ContextObject.GetContextValue("SCT_PORTLETSAVAILABLE");
                 
-                string _sso_enabled = (string)ContextObject.GetContextValue("SCT_SINGLESIGNON");
+                string ssoEnabled = (string)ContextObject.GetContextValue("SCT_SINGLESIGNON");
 
 
                  if(string.IsNullOrEmpty(SegmentationName)) 
-                   responseContent += ",'" + (System.Web.HttpContext.Current.Session.Timeout * 60 * 1000).ToString() + "','" + ou + "','" + role + "','" + langdesc + "','" + ftlogin + "','" + enableTC + "','" + dwServerName + "','" + dwPortNo + "','" + dwVirtualDirName + "', '" + _portlets_available + "', '" + encrypedpass + "','" + outDescription.Replace("'", "\\\\'") + "', '" + launchMode + "', '" + intermPortalLaunch + "', '" + _sso_enabled + "', '" + isMuliColumnSort().ToString() + "']," + GetTickerData(user, outdesc, roledesc, langid) + "]";
+                   responseContent += ",'" + (System.Web.HttpContext.Current.Session.Timeout * 60 * 1000).ToString() + "','" + ou + "','" + role + "','" + langdesc + "','" + ftlogin + "','" + enableTC + "','" + dwServerName + "','" + dwPortNo + "','" + dwVirtualDirName + "', '" + portletsAvailable + "', '" + encryptedPassword + "','" + userDescription.Replace("'", "\\\\'") + "', '" + launchMode + "', '" + intermPortalLaunch + "', '" + ssoEnabled + "', '" + isMuliColumnSort().ToString() + "']," + GetTickerData(user, outdesc, roledesc, langid) + "]";
                  else
-                    responseContent += ",'" + (System.Web.HttpContext.Current.Session.Timeout * 60 * 1000).ToString() + "','" + ou + "','" + role + "','" + langdesc + "','" + ftlogin + "','" + enableTC + "','" + dwServerName + "','" + dwPortNo + "','" + dwVirtualDirName + "', '" + _portlets_available + "', '" + encrypedpass + "','" + outDescription.Replace("'", "\\\\'") + "', '" + launchMode + "', '" + intermPortalLaunch + "', '" + _sso_enabled + "', '" + isMuliColumnSort().ToString() + "']," + GetTickerData(user, outdesc, roledesc, langid) + ",[{SegmentationName:'" + SegmentationName + "'}]]";
+                    responseContent += ",'" + (System.Web.HttpContext.Current.Session.Timeout * 60 * 1000).ToString() + "','" + ou + "','" + role + "','" + langdesc + "','" + ftlogin + "','" + enableTC + "','" + dwServerName + "','" + dwPortNo + "','" + dwVirtualDirName + "', '" + portletsAvailable + "', '" + encryptedPassword + "','" + userDescription.Replace("'", "\\\\'") + "', '" + launchMode + "', '" + intermPortalLaunch + "', '" + ssoEnabled + "', '" + isMuliColumnSort().ToString() + "']," + GetTickerData(user, outdesc, roledesc, langid) + ",[{SegmentationName:'" + SegmentationName + "'}]]";
               }
               oPlfSecUtility = null;
             }
@@ -171,7 +171,6 @@ namespace Norvano.VW.Plf.Web.Core
 
     private string GetTickerData(string _user, string _ou, string _role, string _lang)
      {
-        ISessionManager oSessionManager = (ISessionManager)System.Web.HttpContext.Current.Session["SessionManager"];
         string SegmentationName = CommonFuncs.GetSegmentationName();
         string jsFormat = String.Empty;
         XmlDocument xmlDoc = new XmlDocument(); 
@@ -226,7 +225,7 @@ namespace Norvano.VW.Plf.Web.Core
                            objNode = objNodeList[i];
                            if (objNode != null)
                            {
-                              string strMsg = (string)objNode.Attributes["value"].Value;
+                              string strMsg = objNode.Attributes["value"].Value;
                               if (strMsg != null )
                               {
                                  if ( jsFormat == "" ) jsFormat = strMsg;
@@ -256,7 +255,7 @@ namespace Norvano.VW.Plf.Web.Core
         string rActivities = string.Empty;
         string fvStatus = "500";
         string rStatus = "500";
-        string compName, actID, actDesc, ilboCoode, bpcID, eLearningFlag, METype, features, assetId;
+        string compName, actID, actDesc, ilboCode, bpcID, eLearningFlag, METype, features, assetId;
         int edkFlag;
 
         if (numFavorite > 0)
@@ -266,7 +265,7 @@ namespace Norvano.VW.Plf.Web.Core
             compName = string.Empty;
             actID = string.Empty;
             actDesc = string.Empty;
-            ilboCoode = string.Empty;
+            ilboCode = string.Empty;
             bpcID = string.Empty;
             eLearningFlag = string.Empty;
             METype = string.Empty;
@@ -274,7 +273,7 @@ namespace Norvano.VW.Plf.Web.Core
             assetId = string.Empty;
             edkFlag = 0;
 
-            oSecurity.GetFavoriteActivityEx(i, ref compName, ref bpcID, ref actID, ref actDesc, ref ilboCoode, ref edkFlag, ref eLearningFlag, ref METype, ref assetId, ref features);
+            oSecurity.GetFavoriteActivityEx(i, ref compName, ref bpcID, ref actID, ref actDesc, ref ilboCode, ref edkFlag, ref eLearningFlag, ref METype, ref assetId, ref features);
 
             if (!string.IsNullOrEmpty(eLearningFlag))
             {
@@ -282,24 +281,24 @@ namespace Norvano.VW.Plf.Web.Core
                 {
                     if (String.IsNullOrEmpty(fvBpcActivities))
                     {
-                        fvBpcActivities = "{text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivity('Favourites',\"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCoode + "', " + edkFlag.ToString().ToLower() + ");}}";
+                        fvBpcActivities = "{text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivity('Favourites',\"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCode + "', " + edkFlag.ToString().ToLower() + ");}}";
                         fvStatus = "200";
                     }
                     else
                     {
-                        fvBpcActivities += ", {text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivity('Favourites',\"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCoode + "', " + edkFlag.ToString().ToLower() + ");}}";
+                        fvBpcActivities += ", {text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivity('Favourites',\"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCode + "', " + edkFlag.ToString().ToLower() + ");}}";
                     }
                 }
                 else if (string.Compare(eLearningFlag, "YES", true) == 0 && !string.IsNullOrEmpty(actID))
                 {
                     if (String.IsNullOrEmpty(rActivities))
                     {
-                        rActivities = "{text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivityEx('Recent Activities',\"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCoode + "', " + edkFlag.ToString().ToLower() + ", '" + METype + "', '" + assetId + "', '" + features + "');}}";
+                        rActivities = "{text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivityEx('Recent Activities',\"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCode + "', " + edkFlag.ToString().ToLower() + ", '" + METype + "', '" + assetId + "', '" + features + "');}}";
                         rStatus = "200";
                     }
                     else
                     {
-                        rActivities += ", {text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivityEx('Recent Activities',\"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCoode + "', " + edkFlag.ToString().ToLower() + ", '" + METype + "', '" + assetId + "', '" + features + "');}}";
+                        rActivities += ", {text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivityEx('Recent Activities',\"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCode + "', " + edkFlag.ToString().ToLower() + ", '" + METype + "', '" + assetId + "', '" + features + "');}}";
                     }
                 }
 
@@ -444,8 +443,8 @@ namespace Norvano.VW.Plf.Web.Core
        if (xmlRootNode != null)
        {
 
-        XmlElement objBpc = null;
         XmlElement objCustBpc = null;
+        XmlElement xmlBpc = null;
 
         XmlNodeList objNodeList = xmlRootNode.SelectNodes("BPC");
         string strResult = string.Empty;
@@ -458,19 +457,19 @@ namespace Norvano.VW.Plf.Web.Core
           {
             if (objNodeList[(int)bpcLoop] != null)
             {
-              objCustBpc = (XmlElement)objNodeList[(int)bpcLoop];
-              strBpcId = objCustBpc.GetAttribute("ID");
-              strBpcDesc = objCustBpc.GetAttribute("Desc");
+              xmlBpc = (XmlElement)objNodeList[(int)bpcLoop];
+              strBpcId = xmlBpc.GetAttribute("ID");
+              strBpcDesc = xmlBpc.GetAttribute("Desc");
               if (!string.IsNullOrEmpty(strBpcId) && !string.IsNullOrEmpty(strBpcDesc))
               {
 
                 if (xmlCustomRootNode != null)
                 {
                   strResult = BuildNodeFromCustData(xmlRootNode, xmlCustomRootNode, "", "", "", strBpcId);
-                  objBpc = (XmlElement)xmlCustomRootNode.SelectSingleNode("Menu[@MenuID='" + strBpcId + "']");
+                  objCustBpc = (XmlElement)xmlCustomRootNode.SelectSingleNode("Menu[@MenuID='" + strBpcId + "']");
                 }
 
-                if (String.IsNullOrEmpty(strResult) && objBpc == null)
+                if (String.IsNullOrEmpty(strResult) && objCustBpc == null)
                   strResult = "{id:'New::" + strBpcId + "::::true', hideOnClick:false, text: \"" + strBpcDesc + "\", menu:{ items:[ {text:'....'} ]} }";
 
                 if (!String.IsNullOrEmpty(strResult))
@@ -482,7 +481,7 @@ namespace Norvano.VW.Plf.Web.Core
                 }
 
                 strResult = string.Empty;
-                objBpc = null;
+                objCustBpc = null;
                 BpcStatus = "200";
               }
 
@@ -518,21 +517,21 @@ namespace Norvano.VW.Plf.Web.Core
       string actID = string.Empty;
       string ilboCode = string.Empty;
       string outFormat = string.Empty;
-      string actGrpId = string.Empty;
+      string ouInstanceId = string.Empty;
       string strUserKey = string.Empty;
-      string sContext = string.Empty;
+      string searchTagValue = string.Empty;
       string tagType = string.Empty;
       string tagVal = string.Empty;
       string strTagScope = "pb";
-      string strTagChannel = string.Empty;
+      string strTagCategory = string.Empty;
       string strTagID = string.Empty;
-      string jsonTagData = string.Empty;
+      string tagRequestData = string.Empty;
       string role = string.Empty;
       string strTenantCode = string.Empty;
       string jsonTagItems = string.Empty;
 
 
-      int iOrdNo;
+      int ouInstance;
       XmlDocument _doc = new XmlDocument();
       XmlNodeList _nodes;
       XmlElement _xenum;
@@ -544,7 +543,7 @@ namespace Norvano.VW.Plf.Web.Core
       actID = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_ACTIVITY"] ?? string.Empty).ToLower();
       ilboCode = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_ILBO"] ?? string.Empty).ToLower();
       strUserKey = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_USER"] ?? string.Empty).ToLower();
-      actGrpId = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_OUINSTANCEID"] ?? string.Empty).ToLower();
+      ouInstanceId = (System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_OUINSTANCEID"] ?? string.Empty).ToLower();
 
       if (string.IsNullOrEmpty(outFormat))
         outFormat = "json";
@@ -556,10 +555,10 @@ namespace Norvano.VW.Plf.Web.Core
       _rs.ActivityCode = actID;
       _rs.ILBOCode = ilboCode;
 
-      iOrdNo = 0;
+      ouInstance = 0;
       _rs.user = strUserKey;
-      Int32.TryParse(actGrpId, out iOrdNo);
-      _rs.ouinstance = iOrdNo;
+      Int32.TryParse(ouInstanceId, out ouInstance);
+      _rs.ouinstance = ouInstance;
       _rs.role = role;
       _rs.TenantCode = strTenantCode;
 
@@ -582,9 +581,9 @@ namespace Norvano.VW.Plf.Web.Core
 
                    System.Web.HttpContext.Current.Request.InputStream.Position = 0;
                     _rdr = new StreamReader(System.Web.HttpContext.Current.Request.InputStream);
-                    jsonTagData = _rdr.ReadToEnd().ToString();
+                    tagRequestData = _rdr.ReadToEnd();
 
-                    _doc.LoadXml(jsonTagData);
+                    _doc.LoadXml(tagRequestData);
 
                     if (_doc.DocumentElement != null)
                     {
@@ -624,7 +623,7 @@ namespace Norvano.VW.Plf.Web.Core
                              jsonTagItems = _rs.GetSmartTag(tagType, _tagkeys);
                            break;
                          case 3:
-                           strTagID = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_TAGID"].ToString(); ;
+                           strTagID = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_TAGID"].ToString();
                            _rs.format = "xml";
                            jsonTagItems = _rs.RemoveSmartTag(tagType, strTagID);
                            if (_rs.RSearchStatus)
@@ -637,7 +636,7 @@ namespace Norvano.VW.Plf.Web.Core
                  }
                  catch (Exception ex0)
                  {
-                   jsonTagItems = "Error getting Tag Items 1 - " + ex0.Message + "<><>" + jsonTagData + "<><>" + (_doc.DocumentElement != null ? _doc.DocumentElement.OuterXml : string.Empty) + "<><>";
+                   jsonTagItems = "Error getting Tag Items 1 - " + ex0.Message + "<><>" + tagRequestData + "<><>" + (_doc.DocumentElement != null ? _doc.DocumentElement.OuterXml : string.Empty) + "<><>";
                    LogMessage("HandleTagItems [ " + _handleOption + " ]", jsonTagItems);
                    return jsonTagItems;
                  }
@@ -645,16 +644,16 @@ namespace Norvano.VW.Plf.Web.Core
                  break;
               }
            case 4:
-              strTagChannel = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_CATNAME"].ToString();
-              Int32.TryParse(actGrpId, out iOrdNo);
-              jsonTagItems = _rs.GetSmartTagList(strTagChannel);
+              strTagCategory = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_CATNAME"].ToString();
+              Int32.TryParse(ouInstanceId, out ouInstance);
+              jsonTagItems = _rs.GetSmartTagList(strTagCategory);
               break;
 
            case 5:
               tagType = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_ENTITY"].ToString().ToLower();
-              sContext = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_SRCHTAGVAL"].ToString();
+              searchTagValue = System.Web.HttpContext.Current.Request.QueryString["RVWRTQS_SRCHTAGVAL"].ToString();
               _rs.format = "xml";
-              jsonTagItems = _rs.GetSmartTagDocs(tagType, sContext);
+              jsonTagItems = _rs.GetSmartTagDocs(tagType, searchTagValue);
               break;
         }
       }
@@ -672,7 +671,7 @@ namespace Norvano.VW.Plf.Web.Core
       string jsonCategories = string.Empty;
       //XML Node
       XmlElement xmlRootNode = null;
-      XmlElement xmlCustomRootNode = null;
+      XmlElement xmlCategoryRootNode = null;
       string strSegmentationName = CommonFuncs.GetSegmentationName();
       string strCategoryMenuPath = string.Empty;
       XmlDocument xmlDoc = new XmlDocument();
@@ -690,8 +689,8 @@ namespace Norvano.VW.Plf.Web.Core
         xmlDoc.Load(strCategoryMenuPath);
         if (xmlDoc.DocumentElement != null)
         {
-          xmlCustomRootNode = xmlDoc.DocumentElement; // Save Menu customization nodes for processing
-          ContextObject.SetContextValue("BPC_CATMENU", xmlCustomRootNode);
+          xmlCategoryRootNode = xmlDoc.DocumentElement; // Save the category menu nodes
+          ContextObject.SetContextValue("BPC_CATMENU", xmlCategoryRootNode);
         }
       }
       // Fetching Raw Menu !
@@ -700,15 +699,15 @@ namespace Norvano.VW.Plf.Web.Core
       {
 
           string strBpcInfo = string.Empty;
-          XmlDocument xmlDoc1 = new XmlDocument();
+          XmlDocument bpcDoc = new XmlDocument();
           strBpcInfo = (string)ContextObject.GetContextValue("SCT_BPCLIST");
           try
           {
-            xmlDoc1.LoadXml(strBpcInfo);
+            bpcDoc.LoadXml(strBpcInfo);
 
-            if (xmlDoc1.DocumentElement != null)
+            if (bpcDoc.DocumentElement != null)
             {
-              xmlRootNode = (XmlElement)xmlDoc1.DocumentElement.SelectSingleNode("BPCList");
+              xmlRootNode = (XmlElement)bpcDoc.DocumentElement.SelectSingleNode("BPCList");
               if (xmlRootNode != null) ContextObject.SetContextValue("BPC_XMLNODE", xmlRootNode);
             }
           }
@@ -935,7 +934,7 @@ namespace Norvano.VW.Plf.Web.Core
                         for (int i = 0; i < custBpcNodes.Count; i++)
                         {
                             custBpcNode = custBpcNodes[i];
-                            if (custBpcNode.Attributes["Remove"] != null && !string.IsNullOrEmpty(custBpcNode.Attributes["Remove"].Value)) strRemove = custBpcNode.Attributes["Remove"].Value.ToString();
+                            if (custBpcNode.Attributes["Remove"] != null && !string.IsNullOrEmpty(custBpcNode.Attributes["Remove"].Value)) strRemove = custBpcNode.Attributes["Remove"].Value;
                             if (custBpcNode != null && !string.IsNullOrEmpty(custBpcNode.Attributes["MenuText"].Value))
                             {
                                 if (strRemove != "1")
@@ -971,7 +970,7 @@ namespace Norvano.VW.Plf.Web.Core
 
                 // custNode, cannot be null at this point.
                 string ActText = custBpcNew.GetAttribute("MenuText");
-                string CompIID = custBpcNew.GetAttribute("TargetComponent");
+                string CompID = custBpcNew.GetAttribute("TargetComponent");
                 string ActivityID = custBpcNew.GetAttribute("TargetActivity");
                 string ILBOID = custBpcNew.GetAttribute("TargetUI");
                 string MenuID = custBpcNew.GetAttribute("MenuID");
@@ -979,13 +978,13 @@ namespace Norvano.VW.Plf.Web.Core
                 if (!string.IsNullOrEmpty(ActivityID) && !string.IsNullOrEmpty(ActText) && !string.IsNullOrEmpty(ILBOID))
                 {
 
-                    objActivity = (XmlElement)BpcRootNode.SelectSingleNode("BPC/Component[@CompName='" + CompIID + "']/Activity[@ActID='" + ActivityID + "']");
+                    objActivity = (XmlElement)BpcRootNode.SelectSingleNode("BPC/Component[@CompName='" + CompID + "']/Activity[@ActID='" + ActivityID + "']");
                     if (objActivity != null)
                     {
                         if (EDK.ToLower() == "y") //Enterprise Development Kit Program
-                            return "{isCustom:'true', hideDelay:50, text:\"" + ActText + "\", handler:function(){plfState.LaunchActivity(\"" + BPCText + "\",\"" + ActText + "\", '" + CompIID + "', '" + ActivityID + "', '" + ILBOID + "',true);}, leaf : true}";
+                            return "{isCustom:'true', hideDelay:50, text:\"" + ActText + "\", handler:function(){plfState.LaunchActivity(\"" + BPCText + "\",\"" + ActText + "\", '" + CompID + "', '" + ActivityID + "', '" + ILBOID + "',true);}, leaf : true}";
                         else //Normal ERS Application but with Runtime arguments.
-                            return "{isCustom:'true', hideDelay:50, text:\"" + ActText + "\", handler:function(){plfState.LaunchActivity(\"" + BPCText + "\",\"" + ActText + "\", '" + CompIID + "', '" + ActivityID + "', '" + ILBOID + "',false);}, leaf : true}";
+                            return "{isCustom:'true', hideDelay:50, text:\"" + ActText + "\", handler:function(){plfState.LaunchActivity(\"" + BPCText + "\",\"" + ActText + "\", '" + CompID + "', '" + ActivityID + "', '" + ILBOID + "',false);}, leaf : true}";
 
                     }
                 }
@@ -1001,16 +1000,16 @@ namespace Norvano.VW.Plf.Web.Core
     }
      public string BuildBpcComponentExt(ISessionManager oSessionManager, IContext ContextObject)
      {
-       string actID = null, actDesc = null, ilboCoode = null;
+       string actID = null, actDesc = null, ilboCode = null;
        string bpcActivity = string.Empty;
        string compName = string.Empty;
        string compDesc = string.Empty;
        XmlElement xmlRootNode = null;
        XmlElement xmlCustomRootNode = null;
 
-       if ((object)ContextObject.GetContextValue("BPC_XMLNODE") != null)
+       if (ContextObject.GetContextValue("BPC_XMLNODE") != null)
          xmlRootNode = (XmlElement)ContextObject.GetContextValue("BPC_XMLNODE");
-       if ((object)ContextObject.GetContextValue("BPC_CUSTXMLNODE") != null)
+       if (ContextObject.GetContextValue("BPC_CUSTXMLNODE") != null)
          xmlCustomRootNode = (XmlElement)ContextObject.GetContextValue("BPC_CUSTXMLNODE");
 
        if (xmlRootNode != null)
@@ -1081,7 +1080,7 @@ namespace Norvano.VW.Plf.Web.Core
                     {
                       strRemove = string.Empty;
                       if (objCustComp.Attributes["Remove"] != null && !string.IsNullOrEmpty(objCustComp.Attributes["Remove"].Value))
-                        strRemove = objCustComp.Attributes["Remove"].Value.ToString();
+                        strRemove = objCustComp.Attributes["Remove"].Value;
                       if (strRemove == "1")
                         continue;
                     }
@@ -1100,7 +1099,7 @@ namespace Norvano.VW.Plf.Web.Core
 
                       actID = objChild.Attributes["ActID"].Value;
                       actDesc = objChild.Attributes["ActDesc"].Value;
-                      ilboCoode = objChild.Attributes["ilbocode"].Value;
+                      ilboCode = objChild.Attributes["ilbocode"].Value;
                       isEdk = objChild.Attributes["IsEdk"].Value;
                       actNodeID = objChild.Attributes["NodeId"].Value; //Custom menus' child node is queried by NodeID
 
@@ -1114,17 +1113,17 @@ namespace Norvano.VW.Plf.Web.Core
                         {
                           strRemove = string.Empty;
                           if (objCustActivity.Attributes["Remove"] != null && !string.IsNullOrEmpty(objCustActivity.Attributes["Remove"].Value))
-                            strRemove = objCustActivity.Attributes["Remove"].Value.ToString();
+                            strRemove = objCustActivity.Attributes["Remove"].Value;
                           if (strRemove == "1")
                             continue;
                         }
                       }
 
-                      if (!string.IsNullOrEmpty(actID) && !string.IsNullOrEmpty(ilboCoode))
+                      if (!string.IsNullOrEmpty(actID) && !string.IsNullOrEmpty(ilboCode))
                       {
                         if (iChildLoop != 0 && !bpcActivity.EndsWith("[")) bpcActivity += ",";
 
-                        bpcActivity = bpcActivity + "{hideDelay:50, text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivity(\"" + BPCText + "\", \"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCoode + "'," + isEdk.ToString().ToLower() + ");}, leaf : true}";
+                        bpcActivity = bpcActivity + "{hideDelay:50, text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivity(\"" + BPCText + "\", \"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCode + "'," + isEdk.ToLower() + ");}, leaf : true}";
                       }
                     }
                   }
@@ -1160,7 +1159,7 @@ namespace Norvano.VW.Plf.Web.Core
 
         compName = string.Empty;
         compDesc = string.Empty;
-        ilboCoode = string.Empty;
+        ilboCode = string.Empty;
 
         bpcActivity = "new Ext.menu.Menu({items:[";
         for (long permittedComponentCounter = 1; permittedComponentCounter <= permittedComponentsCount; permittedComponentCounter++)
@@ -1172,9 +1171,9 @@ namespace Norvano.VW.Plf.Web.Core
           permittedActivitiesCount = oSecurity.GetNumPermittedActivities(compName);
           for (long permittedActivityCounter = 1; permittedActivityCounter <= permittedActivitiesCount; permittedActivityCounter++)
           {
-            oSecurity.GetPermittedActivity(compName, permittedActivityCounter, ref actID, ref actGrpInstId, ref actDesc, ref ilboCoode, ref LaunchableStatus);
+            oSecurity.GetPermittedActivity(compName, permittedActivityCounter, ref actID, ref actGrpInstId, ref actDesc, ref ilboCode, ref LaunchableStatus);
             if (permittedActivityCounter > 1) bpcActivity += ", ";
-            bpcActivity = bpcActivity + "{hideDelay:50, text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivity(\"" + BPCText + "\",\"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCoode + "'," + LaunchableStatus.ToString().ToLower() + ");}, leaf : true}";
+            bpcActivity = bpcActivity + "{hideDelay:50, text:\"" + actDesc + "\", handler:function(){plfState.LaunchActivity(\"" + BPCText + "\",\"" + actDesc + "\", '" + compName + "', '" + actID + "', '" + ilboCode + "'," + LaunchableStatus.ToString().ToLower() + ");}, leaf : true}";
           }
           bpcActivity += "]} }";
         }
@@ -1226,8 +1225,7 @@ namespace Norvano.VW.Plf.Web.Core
       {
         if (File.Exists(fileName))
         {
-          var strMobPref = string.Empty;
-          strMobPref = File.ReadAllText(fileName).Trim();
+          var strMobPref = File.ReadAllText(fileName).Trim();
           if (strMobPref != string.Empty)
           {
 
