@@ -7,10 +7,10 @@ namespace Norvano.VW.Plf.Web.Core
 {
     public class PlfSecurityUtility
     {
-        /// <summary>Encrypts the plain text using the publick key and string converter method. Returns the encrypted result with corresponding Base-64 digit characters embeded in the string.</summary>
+        /// <summary>Encrypts the plain text using the public key and string converter method. Returns the encrypted result with corresponding Base-64 digit characters embedded in the string.</summary>
         /// <param name="plainText">Original representation of the string</param>
-        /// <param name="publicKey">Public key used for encrytion (shortest of string after 8 chars are used)</param>
-        /// <returns>Encrypted string representation with corresponding Base-64 digit characters embeded in the string.</returns>
+        /// <param name="publicKey">Public key used for encryption (shortest of string after 8 chars are used)</param>
+        /// <returns>Encrypted string representation with corresponding Base-64 digit characters embedded in the string.</returns>
         public string Encrypt(string plainText, string publicKey)
         {
             string cypherText = string.Empty;
@@ -40,10 +40,10 @@ namespace Norvano.VW.Plf.Web.Core
             return cypherText;
         }
 
-        /// <summary>Decrypts the cypher text using the publick key and string converter method. Returns the decrypted result (original representation of the string) with corresponding Base-64 digit characters eliminated in the string.</summary>
+        /// <summary>Decrypts the cypher text using the public key and string converter method. Returns the decrypted result (original representation of the string) with corresponding Base-64 digit characters eliminated in the string.</summary>
         /// <param name="cypherText">Cypher representation (Encrypted string using static key)</param>
-        /// <param name="publicKey">Public key used for decrytion (shortest of string after 8 chars are used)</param>
-        /// <returns>Plain string representation (original representation of the encrypted string) with corresponding Base-64 digit characters eliminted in the string.</returns>
+        /// <param name="publicKey">Public key used for decryption (shortest of string after 8 chars are used)</param>
+        /// <returns>Plain string representation (original representation of the encrypted string) with corresponding Base-64 digit characters eliminated in the string.</returns>
         public string Decrypt(string cypherText, string publicKey)
         {
             string plainText = string.Empty;
@@ -56,9 +56,9 @@ namespace Norvano.VW.Plf.Web.Core
             using (MemoryStream msStream = new MemoryStream())
             {
                 // Convert binary string to character array
-                byte[] _outputByteArray = Convert.FromBase64String(cypherText);
+                byte[] cypherBytes = Convert.FromBase64String(cypherText);
                 // Write character byte to memory stream
-                msStream.Write(_outputByteArray, 0, _outputByteArray.Length);
+                msStream.Write(cypherBytes, 0, cypherBytes.Length);
 
                 using (MemoryStream msDecrypt = new MemoryStream(msStream.ToArray()))
                 {
@@ -67,12 +67,12 @@ namespace Norvano.VW.Plf.Web.Core
                     {
                         using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, cryptoProvider.CreateDecryptor(rgbKey, rgbIV), CryptoStreamMode.Read))
                         {
-                            byte[] itOutputByte = new byte[msStream.Length];
+                            byte[] plainBytes = new byte[msStream.Length];
                             int readCount = 0, lastRead;
-                            while ((lastRead = csDecrypt.Read(itOutputByte, readCount, itOutputByte.Length - readCount)) > 0)
+                            while ((lastRead = csDecrypt.Read(plainBytes, readCount, plainBytes.Length - readCount)) > 0)
                                 readCount += lastRead;
 
-                            plainText = System.Text.Encoding.UTF8.GetString(itOutputByte, 0, readCount).Replace("\0", "");
+                            plainText = System.Text.Encoding.UTF8.GetString(plainBytes, 0, readCount).Replace("\0", "");
                         }
                     }
                 }
